@@ -83,14 +83,14 @@ public sealed partial class ControllerConnector
     }
 
     // Reads the agent's status and then frames from one authenticated TCP/TLS connection.
-    public async Task ConnectAndStreamAsync(string host, int port, string expectedFingerprint, DeviceIdentity controllerIdentity, string pairingCode, Func<StatusMessage, Task> connected, Func<ReadOnlyMemory<byte>, Task> frameReceived, Func<bool, Task>? remoteControlStateChanged = null, CancellationToken cancellationToken = default)
+    public async Task ConnectAndStreamAsync(string host, int port, string expectedFingerprint, DeviceIdentity controllerIdentity, string pairingCode, Func<StatusMessage, Task> connected, Func<ReadOnlyMemory<byte>, Task> frameReceived, Func<bool, Task>? remoteControlStateChanged = null, CancellationToken cancellationToken = default, Func<SessionPacket, ValueTask>? sidePacketReceived = null)
     {
         // Clearing activeStream however the session ends makes later sends throw "not connected"
         // instead of writing to a disposed stream. This includes failures during connect or the
         // handshake.
         try
         {
-            await ConnectAndStreamCoreAsync(host, port, expectedFingerprint, controllerIdentity, pairingCode, connected, frameReceived, remoteControlStateChanged, cancellationToken);
+            await ConnectAndStreamCoreAsync(host, port, expectedFingerprint, controllerIdentity, pairingCode, connected, frameReceived, remoteControlStateChanged, cancellationToken, sidePacketReceived);
         }
         finally
         {
@@ -98,7 +98,7 @@ public sealed partial class ControllerConnector
         }
     }
 
-    private async Task ConnectAndStreamCoreAsync(string host, int port, string expectedFingerprint, DeviceIdentity controllerIdentity, string pairingCode, Func<StatusMessage, Task> connected, Func<ReadOnlyMemory<byte>, Task> frameReceived, Func<bool, Task>? remoteControlStateChanged, CancellationToken cancellationToken)
+    private async Task ConnectAndStreamCoreAsync(string host, int port, string expectedFingerprint, DeviceIdentity controllerIdentity, string pairingCode, Func<StatusMessage, Task> connected, Func<ReadOnlyMemory<byte>, Task> frameReceived, Func<bool, Task>? remoteControlStateChanged, CancellationToken cancellationToken, Func<SessionPacket, ValueTask>? sidePacketReceived)
     {
         DevelopmentDiagnostics.Write("controller", "tcp-connect-start");
         using TcpClient client = new TcpClient();
@@ -116,7 +116,7 @@ public sealed partial class ControllerConnector
             }
         }, cancellationToken);
         DevelopmentDiagnostics.Write("controller", "tls-authenticated");
-        await RunSessionAsync(ssl, controllerIdentity, pairingCode, connected, frameReceived, remoteControlStateChanged, cancellationToken);
+        await RunSessionAsync(ssl, controllerIdentity, pairingCode, connected, frameReceived, remoteControlStateChanged, cancellationToken, sidePacketReceived);
     }
 
     // Internet sessions run inside the relay-validated TLS stream. No second transport is opened.

@@ -1,0 +1,7 @@
+namespace TeamAccess.Core.Calls;
+
+/// <summary>Where a screen source hands each captured picture.</summary>
+public interface IScreenSink
+{
+    void SendScreen(byte[] jpeg);
+}
