@@ -1,5 +1,6 @@
 // Stand-in for the server's TLS relay: it reads each connection's RelayHello and joins the two
-// connections of one session, copying bytes both ways until either side closes.
+// connections of one session, copying bytes both ways until either side closes. A meeting's
+// session goes to that meeting's host instead.
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using TeamAccess.Core.Networking;
@@ -14,10 +15,12 @@ public sealed class RelayStandIn : IAsyncDisposable
     private readonly TlsListener listener;
     private readonly X509Certificate2 certificate = StandInCertificate.LoadOrCreate(CertificateFile, "TeamAccess.Server.Relay");
     private readonly Dictionary<string, (Stream Stream, TaskCompletionSource Done)> waiting = [];
+    private readonly Func<string, MeetingHostStandIn?> findMeetingHost;
 
-    public RelayStandIn(int port)
+    public RelayStandIn(int port, Func<string, MeetingHostStandIn?> findMeetingHost)
     {
         listener = new TlsListener(port, certificate, ServeAsync);
+        this.findMeetingHost = findMeetingHost;
     }
 
     public int Port => listener.Port;
@@ -31,6 +34,11 @@ public sealed class RelayStandIn : IAsyncDisposable
         RelayHello? hello = await JsonLineProtocol.ReadAsync<RelayHello>(ssl, cancellationToken);
         if (hello is null)
         {
+            return;
+        }
+        if (findMeetingHost(hello.SessionId) is { } meetingHost)
+        {
+            await meetingHost.RunParticipantAsync(hello.DeviceId, ssl, cancellationToken);
             return;
         }
 

@@ -37,7 +37,7 @@ public sealed class ServerStandIn : IAsyncDisposable
         this.enrollmentSecret = enrollmentSecret;
         this.administratorSecret = administratorSecret;
         this.httpsPort = httpsPort;
-        Relay = new RelayStandIn(relayPort);
+        Relay = new RelayStandIn(relayPort, FindMeetingHost);
     }
 
     public RelayStandIn Relay { get; }
@@ -46,7 +46,15 @@ public sealed class ServerStandIn : IAsyncDisposable
 
     public string Fingerprint => CertificateFactory.Fingerprint(certificate);
 
-    private sealed record Meeting(ScheduledMeetingInfo Info, HashSet<string> Invited, MeetingSettings Settings, string SessionId, bool Scheduled);
+    private sealed record Meeting(ScheduledMeetingInfo Info, HashSet<string> Invited, MeetingHostStandIn Host, string SessionId, bool Scheduled);
+
+    private MeetingHostStandIn? FindMeetingHost(string sessionId)
+    {
+        lock (gate)
+        {
+            return meetings.Values.FirstOrDefault(meeting => meeting.SessionId == sessionId)?.Host;
+        }
+    }
 
     public async Task StartAsync()
     {
@@ -254,7 +262,7 @@ public sealed class ServerStandIn : IAsyncDisposable
     private Meeting Open(string hostDeviceId, string title, DateTimeOffset? startsAt, int durationMinutes, string[] invites, MeetingSettings? settings)
     {
         ScheduledMeetingInfo info = new(Guid.NewGuid().ToString("N"), title, startsAt ?? DateTimeOffset.UtcNow, durationMinutes, hostDeviceId);
-        Meeting meeting = new(info, [], settings ?? new MeetingSettings(), Guid.NewGuid().ToString("N"), startsAt is not null);
+        Meeting meeting = new(info, [], new MeetingHostStandIn(hostDeviceId, settings ?? new MeetingSettings()), Guid.NewGuid().ToString("N"), startsAt is not null);
         meetings[info.MeetingId] = meeting;
         Invite(meeting, invites);
         return meeting;
