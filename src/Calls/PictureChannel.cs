@@ -3,8 +3,9 @@ namespace TeamAccess.Core.Calls;
 /// <summary>
 /// Carries one kind of picture to the peer. Only the freshest picture waits: a new one replaces one
 /// not yet taken. When the peer acknowledges, at most one picture is out until its
-/// acknowledgement, and the smoothed acknowledgement time moves Settings down the ladder when slow
-/// and back up when quick, each after a cooldown, like StreamTuner. Submit, TakeForSending and
+/// acknowledgement, or until that acknowledgement is overdue and counted as a slow one. The smoothed
+/// acknowledgement time moves Settings down the ladder when slow and back up when quick, each after
+/// a cooldown, like StreamTuner. Submit, TakeForSending and
 /// OnAcknowledged may run on different threads.
 /// </summary>
 public sealed class PictureChannel
@@ -13,6 +14,7 @@ public sealed class PictureChannel
     private const double QuickAcknowledgementMs = 80;
     private const long StepDownCooldownMs = 1000;
     private const long StepUpCooldownMs = 3000;
+    private const long OverdueAcknowledgementMs = 1000;
 
     private readonly VideoLadder ladder;
     private readonly Func<long> clockMs;
@@ -72,15 +74,22 @@ public sealed class PictureChannel
     }
 
     /// <summary>
-    /// Null when nothing waits, or while the picture sent before is not yet acknowledged.
+    /// Null when nothing waits, or while the picture sent before is not yet acknowledged and its
+    /// acknowledgement is not yet overdue.
     /// </summary>
     public byte[]? TakeForSending()
     {
         lock (gate)
         {
-            if (pending is null || (peerAcknowledges && outstanding))
+            if (pending is null || (peerAcknowledges && outstanding && clockMs() - sentAtMs < OverdueAcknowledgementMs))
             {
                 return null;
+            }
+
+            if (peerAcknowledges && outstanding)
+            {
+                // The picture was dropped or its acknowledgement lost: the wait counts as a slow one.
+                CountAcknowledgement();
             }
 
             byte[] picture = pending;
@@ -99,29 +108,32 @@ public sealed class PictureChannel
     {
         lock (gate)
         {
-            if (!outstanding)
+            if (outstanding)
             {
-                return;
+                CountAcknowledgement();
             }
+        }
+    }
 
-            outstanding = false;
-            long now = clockMs();
-            // Each acknowledgement counts 30%; the first is taken whole.
-            double latency = now - sentAtMs;
-            acknowledgementMs = acknowledgementMs < 0 ? latency : (acknowledgementMs * 0.7) + (latency * 0.3);
-            if (acknowledgementMs > SlowAcknowledgementMs && step > 0 && now - lastChangeMs >= StepDownCooldownMs)
-            {
-                step--;
-                lastChangeMs = now;
-                // Times measured at the old size no longer count.
-                acknowledgementMs = -1;
-            }
-            else if (acknowledgementMs < QuickAcknowledgementMs && step < ladder.Steps.Count - 1 && now - lastChangeMs >= StepUpCooldownMs)
-            {
-                step++;
-                lastChangeMs = now;
-                acknowledgementMs = -1;
-            }
+    private void CountAcknowledgement()
+    {
+        outstanding = false;
+        long now = clockMs();
+        // Each acknowledgement counts 30%; the first is taken whole.
+        double latency = now - sentAtMs;
+        acknowledgementMs = acknowledgementMs < 0 ? latency : (acknowledgementMs * 0.7) + (latency * 0.3);
+        if (acknowledgementMs > SlowAcknowledgementMs && step > 0 && now - lastChangeMs >= StepDownCooldownMs)
+        {
+            step--;
+            lastChangeMs = now;
+            // Times measured at the old size no longer count.
+            acknowledgementMs = -1;
+        }
+        else if (acknowledgementMs < QuickAcknowledgementMs && step < ladder.Steps.Count - 1 && now - lastChangeMs >= StepUpCooldownMs)
+        {
+            step++;
+            lastChangeMs = now;
+            acknowledgementMs = -1;
         }
     }
 }

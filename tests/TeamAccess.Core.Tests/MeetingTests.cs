@@ -141,22 +141,46 @@ public sealed class MeetingTests : IClassFixture<ServerFixture>
     }
 
     [Fact]
-    public async Task CameraPicturesAreDroppedWhileTheCameraIsOff()
+    public async Task CameraPicturesDroppedWhileTheCameraIsOffOrForTheirSizeHoldNoLaterPictureBack()
     {
         MeetingClient[] meeting = await MeetAsync("camera", null, "guest");
-        meeting[0].SubscribeVideo([2]);
-        meeting[0].SetRecording(true);
-        await Roster(meeting[0], roster => roster.Recording);
-        Task<(int, byte[])> first = Once<(int, byte[])>(handler => meeting[0].VideoReceived += (slot, data) => handler((slot, data)));
-        meeting[1].SendVideo([1]);
-        meeting[1].SetState(cameraOn: true, muted: true);
-        meeting[1].SendVideo([2]);
+        (MeetingClient host, MeetingClient guest) = (meeting[0], meeting[1]);
+        host.SubscribeVideo([2]);
+        host.SetRecording(true);
+        await Roster(host, roster => roster.Recording);
+        Task<(int, byte[])> first = Once<(int, byte[])>(handler => host.VideoReceived += (slot, data) => handler((slot, data)));
+        guest.SendVideo([1]);
+        guest.SetState(cameraOn: true, muted: true);
+        await Roster(host, roster => roster.Participants.Any(participant => participant is { Slot: 2, Camera: true }));
+        // Over 512,000 bytes: taken and dropped, so its acknowledgement never comes.
+        guest.SendVideo(new byte[600_000]);
+        while (!first.IsCompleted)
+        {
+            await Task.Delay(100);
+            guest.SendVideo([2]);
+        }
+
         Assert.Equal([2], (await first).Item2);
     }
 
     [Fact]
-    public void UndecodableMeetingMessageGivesNull()
+    public async Task UndecodableMeetingMessageIsIgnoredAndTheMeetingGoesOn()
     {
-        Assert.Null(MeetingJson.Deserialize<MeetingServerMessage>("{not json"u8.ToArray()));
+        SignallingClient controller = await fixture.EnrollAsync("undecodable-controller");
+        SignallingClient agent = await fixture.EnrollAsync("undecodable-agent");
+        await agent.RegisterAsync([]);
+        ConnectionOffer offer = await controller.RequestOfferAsync("undecodable-agent");
+        await using PinnedRelayConnection clientEnd = await new PinnedRelayConnector("undecodable-controller").ConnectAsync(offer.RelayRoute!);
+        await using PinnedRelayConnection hostEnd = await new PinnedRelayConnector("undecodable-agent").ConnectAsync((await agent.ClaimPendingOfferAsync([]))!.RelayRoute!);
+        await using MeetingClient client = new(clientEnd.Stream);
+        Task<string> ended = Once<string>(handler => client.Ended += handler);
+        Task<MeetingRoster> roster = Roster(client, _ => true);
+        client.Start();
+
+        await RemoteSessionProtocol.WritePacketAsync(hostEnd.Stream, SessionPacketKind.MeetingControl, "{not json"u8.ToArray(), CancellationToken.None);
+        await RemoteSessionProtocol.WritePacketAsync(hostEnd.Stream, SessionPacketKind.MeetingControl,
+            MeetingJson.Serialize(new MeetingServerMessage("roster", new MeetingRoster(1, 0, false, [], []))), CancellationToken.None);
+        Assert.Equal(1, (await roster).You);
+        Assert.False(ended.IsCompleted);
     }
 }
