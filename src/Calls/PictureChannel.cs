@@ -81,13 +81,18 @@ public sealed class PictureChannel
     {
         lock (gate)
         {
-            if (pending is null || (peerAcknowledges && outstanding && clockMs() - sentAtMs < OverdueAcknowledgementMs))
+            if (pending is null)
             {
                 return null;
             }
 
             if (peerAcknowledges && outstanding)
             {
+                if (clockMs() - sentAtMs < OverdueAcknowledgementMs)
+                {
+                    return null;
+                }
+
                 // The picture was dropped or its acknowledgement lost: the wait counts as a slow one.
                 CountAcknowledgement();
             }
