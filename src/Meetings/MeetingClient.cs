@@ -221,9 +221,10 @@ public sealed class MeetingClient : IAsyncDisposable, IScreenSink
             {
                 return; // the camera is off; nothing leaves the device
             }
+
+            camera.Submit(jpeg);
         }
 
-        camera.Submit(jpeg);
         Signal();
     }
 
