@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Net.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using TeamAccess.Core.Protocol;
@@ -27,7 +28,7 @@ public sealed class AuthorizationAdminClient
                 certificate is not null
                 && string.Equals(CertificateFactory.Fingerprint(certificate), signallingCertificateFingerprint.Trim().Replace(" ", ""), StringComparison.OrdinalIgnoreCase)
                 && (string.Equals(Environment.GetEnvironmentVariable("TEAMACCESS_ENVIRONMENT"), "Development", StringComparison.OrdinalIgnoreCase)
-                    || errors == System.Net.Security.SslPolicyErrors.None)
+                    || errors == SslPolicyErrors.None)
         };
         // Relative request paths resolve against serverAddress.
         http = new HttpClient(handler) { BaseAddress = serverAddress };

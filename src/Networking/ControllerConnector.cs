@@ -1,6 +1,7 @@
 using System.IO;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using TeamAccess.Core.Protocol;
 using TeamAccess.Core.Security;
@@ -23,7 +24,7 @@ public sealed partial class ControllerConnector
         await ssl.AuthenticateAsClientAsync(new SslClientAuthenticationOptions
         {
             TargetHost = "TeamAccess.Agent",
-            RemoteCertificateValidationCallback = delegate(object _, System.Security.Cryptography.X509Certificates.X509Certificate? certificate, System.Security.Cryptography.X509Certificates.X509Chain? _, SslPolicyErrors _)
+            RemoteCertificateValidationCallback = delegate(object _, X509Certificate? certificate, X509Chain? _, SslPolicyErrors _)
             {
                 // The agent is accepted only when its certificate fingerprint matches the pin, and
                 // chain and name errors are ignored, so TargetHost need not match the host. Spaces
@@ -60,7 +61,7 @@ public sealed partial class ControllerConnector
         await ssl.AuthenticateAsClientAsync(new SslClientAuthenticationOptions
         {
             TargetHost = "TeamAccess.Agent",
-            RemoteCertificateValidationCallback = delegate(object _, System.Security.Cryptography.X509Certificates.X509Certificate? certificate, System.Security.Cryptography.X509Certificates.X509Chain? _, SslPolicyErrors _)
+            RemoteCertificateValidationCallback = delegate(object _, X509Certificate? certificate, X509Chain? _, SslPolicyErrors _)
             {
                 return certificate is not null && string.Equals(CertificateFactory.Fingerprint(certificate), expectedFingerprint.Trim().Replace(" ", ""), StringComparison.OrdinalIgnoreCase);
             }
@@ -110,7 +111,7 @@ public sealed partial class ControllerConnector
         await ssl.AuthenticateAsClientAsync(new SslClientAuthenticationOptions
         {
             TargetHost = "TeamAccess.Agent",
-            RemoteCertificateValidationCallback = delegate(object _, System.Security.Cryptography.X509Certificates.X509Certificate? certificate, System.Security.Cryptography.X509Certificates.X509Chain? _, SslPolicyErrors _)
+            RemoteCertificateValidationCallback = delegate(object _, X509Certificate? certificate, X509Chain? _, SslPolicyErrors _)
             {
                 return certificate != null && string.Equals(CertificateFactory.Fingerprint(certificate), expectedFingerprint.Trim().Replace(" ", ""), StringComparison.OrdinalIgnoreCase);
             }

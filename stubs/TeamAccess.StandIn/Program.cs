@@ -1,11 +1,12 @@
 // Starts the stand-ins for the programs the library talks to, on 127.0.0.1: the server (HTTPS
 // API, relay and meeting host) and an agent. Every port and secret is a setting (see the README).
+using System.Security.Cryptography;
 using TeamAccess.StandIn;
 
 string Setting(string name, string fallback) => Environment.GetEnvironmentVariable(name) is { Length: > 0 } value ? value : fallback;
 
-string enrollmentSecret = Setting("TEAMACCESS_ENROLLMENT_SECRET", Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16)));
-string administratorSecret = Setting("TEAMACCESS_ADMINISTRATOR_SECRET", Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16)));
+string enrollmentSecret = Setting("TEAMACCESS_ENROLLMENT_SECRET", Convert.ToHexString(RandomNumberGenerator.GetBytes(16)));
+string administratorSecret = Setting("TEAMACCESS_ADMINISTRATOR_SECRET", Convert.ToHexString(RandomNumberGenerator.GetBytes(16)));
 
 await using ServerStandIn server = new(
     enrollmentSecret,
